@@ -139,7 +139,8 @@ namespace MonoStages
                 // Cached mono textures are dropped only when the look itself changed. Option-only
                 // changes reuse them.
                 if (_look.Signature() != sig) _tex.Clear();
-                if (_bg != null) RecolourStage(_bg, "on");
+                _skipStage = _cfg.IsSkipped(_stage);
+                if (_bg != null && !_skipStage) RecolourStage(_bg, "on");
             }
             else if (_mono.Active)
             {

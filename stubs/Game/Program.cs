@@ -104,6 +104,7 @@ namespace Game
             floor.SetColor("_Color", new Color(0.9f, 0.3f, 0.2f));
             floor.SetTexture("_MainTex", Checker("floor_albedo", new Color32(200, 60, 40, 255), new Color32(40, 90, 200, 255)));
             floor.SetTexture("_BumpMap", Checker("floor_nrm", new Color32(128, 128, 255, 255), new Color32(120, 140, 250, 255)));
+            floor.SetTexture("_EmissionMap", Checker("floor_mask", new Color32(255, 255, 255, 255), new Color32(0, 0, 0, 255)));
             GameObject ground = Child(root, "Floor");
             ground.AddComponent<MeshRenderer>().sharedMaterials = new[] { floor };
             ground.AddComponent<MeshFilter>().sharedMesh = new Mesh

@@ -9,15 +9,14 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        Alpha8, RGB24, RGBA32, ARGB32, R16, DXT1, DXT5, RHalf, RGHalf, RGBAHalf, RFloat, RGFloat, RGBAFloat,
-        BC6H, BC7, BC4, BC5, R8, RG16, EAC_R, EAC_R_SIGNED, EAC_RG, EAC_RG_SIGNED
+        Alpha8, RGBA32, R16, DXT5, RHalf, RGHalf, RGBAHalf, RFloat, RGFloat, BC6H, BC4, BC5, R8, RG16, EAC_R
     }
 
-    public enum TextureWrapMode { Repeat, Clamp, Mirror }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum RenderTextureFormat { ARGB32 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum SpriteMeshType { FullRect, Tight }
+    public enum RenderTextureReadWrite { Default }
+    public enum SpriteMeshType { FullRect }
     public enum LightType { Spot, Directional, Point }
 
     public class UnityException : Exception

@@ -33,7 +33,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) { return !(a == b); }
         public override bool Equals(object o) { return this == o as Object; }
         public override int GetHashCode() { return _id; }
-        public override string ToString() { return name + " (" + GetType().Name + ")"; }
 
         public static void Destroy(Object obj)
         {
@@ -73,7 +72,6 @@ namespace UnityEngine
 
         public Transform transform { get; private set; }
         public Scene scene { get { return new Scene(); } }
-        public bool activeSelf { get { return _active; } }
         public bool activeInHierarchy { get { return _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
         public void SetActive(bool value) { _active = value; }
 

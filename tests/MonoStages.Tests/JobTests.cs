@@ -155,8 +155,9 @@ namespace MonoStages.Tests
             Play("stage STADIUM");
             Stage stage = new Stage();
             Assert.Contains("MonoStages: STADIUM is in SkipStages, leaving it in colour", Out);
-            Play("key F4", "key F4");
+            Play("key F4", "key F4", "key shift+F4");
             stage.IsOriginal();
+            Assert.DoesNotContain("-> MONO", File.ReadAllText(Path.Combine(Dir, "BepInEx", "MonoStages_dump_STADIUM.txt")));
 
             EditConfig("SkipStages", "");
             Play("key F4", "key F4");
@@ -192,10 +193,10 @@ namespace MonoStages.Tests
             sprite.color = new Color(0f, 1f, 0f);
             stage.Lamp.color = new Color(0f, 0f, 1f);
 
-            Play("frames 30");
+            Play("frames 1");
             Same(new Color(0f, 1f, 0f), sprite.color);
             Same(Grey(new Color(0f, 0f, 1f)), stage.Lamp.color);
-            Play("frames 40");
+            Play("frames 60");
             Same(Mapped(new Color(0f, 1f, 0f), Look("Mono")), sprite.color);
             // The rescan does not map the stage a second time.
             Same(Mapped(new Color(0.9f, 0.3f, 0.2f), Look("Mono")), stage.FloorColor);

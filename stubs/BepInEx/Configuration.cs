@@ -158,9 +158,8 @@ namespace BepInEx.Configuration
         {
             ConfigEntry<T> entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
             _entries.Add(entry);
-            string v;
             _loading = true;
-            if (_fileValues.TryGetValue(section + "." + key, out v)) entry.SetSerializedValue(v);
+            Load(entry);
             _loading = false;
             Save();
             return entry;
@@ -170,9 +169,14 @@ namespace BepInEx.Configuration
         public void Reload()
         {
             _fileValues = Read();
+            foreach (ConfigEntryBase e in _entries) Load(e);
+        }
+
+        // Sets the entry from the value read from the file, if the file has one.
+        private void Load(ConfigEntryBase entry)
+        {
             string v;
-            foreach (ConfigEntryBase e in _entries)
-                if (_fileValues.TryGetValue(e.Definition.Section + "." + e.Definition.Key, out v)) e.SetSerializedValue(v);
+            if (_fileValues.TryGetValue(entry.Definition.Section + "." + entry.Definition.Key, out v)) entry.SetSerializedValue(v);
         }
 
         public void Save()

@@ -150,12 +150,12 @@ namespace MonoStages.Tests
         [Fact]
         public void A_stage_in_SkipStages_stays_in_colour_until_taken_out()
         {
-            WriteConfig("[General]\nSkipStages = pool,  stadium \n");
+            WriteConfig("[General]\nEnabled = false\nSkipStages = pool,  stadium \n");
             Program.Start();
             Play("stage STADIUM");
             Stage stage = new Stage();
             Assert.Contains("MonoStages: STADIUM is in SkipStages, leaving it in colour", Out);
-            Play("key F4", "key F4", "key shift+F4");
+            Play("key F4", "key shift+F4");
             stage.IsOriginal();
             Assert.DoesNotContain("-> MONO", File.ReadAllText(Path.Combine(Dir, "BepInEx", "MonoStages_dump_STADIUM.txt")));
 
